@@ -529,7 +529,7 @@ public sealed class MainForm : Form
         // FileMode.Create overwrites a leftover .part next time.
         var tmp = path + ".part";
         long total = 0;
-        await using (var src = await res2.Content.ReadAsStreamAsync())
+        using (var src = await res2.Content.ReadAsStreamAsync())
         await using (var dst = new FileStream(tmp, FileMode.Create, FileAccess.Write))
         {
             var buf = new byte[81920]; int n;
@@ -653,7 +653,7 @@ public sealed class MainForm : Form
                 res.EnsureSuccessStatusCode();
                 // Without a Content-Length, the known model size is used as the progress total.
                 var total = res.Content.Headers.ContentLength ?? SttModels[key].Size;
-                await using (var src = await res.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false))
+                using (var src = await res.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false))
                 await using (var dst = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true))
                 {
                     var buf = new byte[256 * 1024];
@@ -814,6 +814,11 @@ public sealed class MainForm : Form
             int id = (int)m.WParam;
             if (id == HkAnnot) { _annot?.Toggle(); return; }
             if (id == HkBar) { _recBar?.ToggleVisible(); return; }
+            if (id == HkKeys && _input != null)
+            {
+                _input.Keys = !_input.Keys;
+                if (_recBar is { IsDisposed: false }) _recBar.KeysOff = !_input.Keys;
+            }
             if (id == HkPause || id == HkStop)
             {
                 if (id == HkStop)

@@ -1,0 +1,128 @@
+using System.Drawing;
+using System.Text.Json.Nodes;
+using System.Windows.Forms;
+using Xunit;
+using static Alnerel.Tests.AppHost;
+
+namespace Alnerel.Tests;
+
+public class AppTests
+{
+    static JsonNode? Ok(string cmd, JsonObject? args = null)
+    {
+        var r = Call(cmd, args);
+        Assert.Null(r["error"]);
+        return r["result"];
+    }
+
+    [Fact]
+    public void StartupFileIsHandedOutOnce()
+    {
+        var r = Ok("startupFile")!;
+        Assert.Equal(Path.Combine(DataDir, "start.alnerel"), (string?)r["path"]);
+        Assert.Equal("{\"v\":1}", (string?)r["content"]);
+        Assert.Null(Ok("startupFile"));
+    }
+
+    [Fact]
+    public void MaximizeMinimizeAndWindowState()
+    {
+        ClearEvents();
+        var max = (bool)Ok("maximize")!;
+        Assert.True((bool?)WaitEvent(e => (string?)e["event"] == "windowState")["maximized"] == max);
+        Assert.Equal(max, (bool)Ok("isMaximized")!);
+        Ok("minimize");
+        Ui(() => Assert.Equal(FormWindowState.Minimized, AppHost.Form.WindowState));
+        Ui(() => AppHost.Form.WindowState = FormWindowState.Normal);
+    }
+
+    [Fact]
+    public void ChunkedFilesIntoTheMediaLibrary()
+    {
+        JsonNode Begin(string name) => Ok("fileBegin", new JsonObject { ["target"] = "media", ["name"] = name })!;
+        var a = Begin("a?b.txt.");
+        Assert.Equal(Path.Combine(DataDir, "Alnerel", "media", "a-b.txt"), (string?)a["path"]);
+        Assert.Equal(2, (int)Ok("fileAppend", new JsonObject { ["token"] = (string?)a["token"], ["data"] = "aGk=" })!);
+        var end = Ok("fileEnd", new JsonObject { ["token"] = (string?)a["token"] })!;
+        Assert.Equal("https://media.alnerel/a-b.txt", (string?)end["url"]);
+        Assert.Equal("hi", File.ReadAllText((string)end["path"]!));
+        var b = Begin("a-b.txt");
+        Assert.EndsWith("a-b (2).txt", (string?)b["path"]);
+        Ok("fileAbort", new JsonObject { ["token"] = (string?)b["token"] });
+        Assert.False(File.Exists((string)b["path"]!));
+        Ok("mediaDelete", new JsonObject { ["name"] = "../a-b.txt" });
+        Assert.False(File.Exists((string)end["path"]!));
+    }
+
+    [Fact]
+    public void ThemeIsPaintedAtTheNextStart()
+    {
+        Ok("setTheme", new JsonObject { ["dark"] = true });
+        var d = AppDomain.CreateDomain("next", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            d.DoCallBack(PaintNewForm);
+            Assert.Equal(ColorTranslator.FromHtml("#0E1524").ToArgb(), (int)d.GetData("px"));
+        }
+        finally { AppDomain.Unload(d); File.Delete(Path.Combine(DataDir, "Alnerel", "theme.txt")); }
+    }
+
+    static void PaintNewForm()
+    {
+        using var f = new MainForm();
+        using var b = new Bitmap(f.Width, f.Height);
+        f.DrawToBitmap(b, new Rectangle(Point.Empty, b.Size));
+        AppDomain.CurrentDomain.SetData("px", b.GetPixel(b.Width / 2, b.Height / 2).ToArgb());
+    }
+
+    [Fact]
+    public void MachineIdAndVersion()
+    {
+        Assert.Matches("^[0-9a-f]{32}$", (string?)Ok("machineId"));
+        Assert.Equal("1.0.0", (string?)Ok("appVersion"));
+    }
+
+    [Fact]
+    public void SystemFontsAreSorted()
+    {
+        var fonts = Ok("systemFonts")!.AsArray().Select(n => (string)n!).ToList();
+        Assert.NotEmpty(fonts);
+        Assert.Equal(fonts.OrderBy(n => n), fonts);
+    }
+
+    [Fact]
+    public void HttpGetRefusesPlainHttp() =>
+        Assert.Equal("Only https:// URLs are allowed",
+            (string?)Call("httpGet", new JsonObject { ["url"] = "http://127.0.0.1:1/" })["error"]);
+
+    [Fact]
+    public void DownloadOfAKnownNameIsCached()
+    {
+        var path = Path.Combine(DataDir, "Alnerel", "media", "known.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "x");
+        // Nothing listens on port 1: a request would fail.
+        var r = Ok("download", new JsonObject { ["url"] = "https://127.0.0.1:1/known.png" })!;
+        Assert.True((bool)r["cached"]!);
+        Assert.Equal("https://media.alnerel/known.png", (string?)r["url"]);
+    }
+
+    [Fact]
+    public void UnknownCommandIsAnError() =>
+        Assert.Equal("Unknown command: nope", (string?)Call("nope")["error"]);
+
+    [Fact]
+    public void LicenceStatus()
+    {
+        var store = Path.Combine(DataDir, "license.dat");
+        File.Delete(store);
+        var s = Ok("licStatus")!;
+        Assert.Equal("none", (string?)s["state"]);
+        Assert.Equal(14 * 86_400_000L, (long)s["trialMsLeft"]!);
+        // A well-formed token whose signature is 64 bytes of zeros.
+        var payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+            $"{{\"type\":\"license\",\"machine\":\"{(string?)s["machine"]}\",\"validUntil\":9999999999999}}"));
+        File.WriteAllText(store, $"{{\"License\":\"{payload}.{Convert.ToBase64String(new byte[64])}\"}}");
+        Assert.Equal("none", (string?)Ok("licStatus")!["state"]);
+    }
+}
