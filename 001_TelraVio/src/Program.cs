@@ -25,7 +25,7 @@ namespace TelraVio
             Wizard.UpdateMode = Array.IndexOf(args, "--update") >= 0;
             bool fresh;
             // The mutex is held until Run returns; once disposed, a new copy can start.
-            using (new System.Threading.Mutex(true, @"TelraVio.Wizard", out fresh))
+            using (SingleInstance.Hold(@"TelraVio.Wizard", out fresh))
             {
                 if (!fresh) return; // the wizard is already open
                 Application.Run(new Wizard());

@@ -1,8 +1,7 @@
 /* Stand-in for user32.dll's low-level input hooks: SetWindowsHookEx (WH_KEYBOARD_LL,
    WH_MOUSE_LL), CallNextHookEx, UnhookWindowsHookEx. A thread reads the X server's key and
    button events through the RECORD extension and calls the hook procedures with a
-   KBDLLHOOKSTRUCT or MSLLHOOKSTRUCT, as Windows does. The procedures run on that thread
-   (Mono attaches it on its first call into a managed delegate), not on the installing one. */
+   KBDLLHOOKSTRUCT or MSLLHOOKSTRUCT, as Windows does, though not on the installing thread. */
 #define _GNU_SOURCE
 #include <X11/Xlib.h>
 #include <X11/XKBlib.h>
@@ -53,12 +52,25 @@ static unsigned vk_of(KeySym ks, unsigned *ext)
     return 0;
 }
 
-static void call_hooks(int id, uintptr_t msg, void *s)
+struct call { int id; uintptr_t msg; void *s; };
+
+static void *dispatch(void *arg)
 {
+    struct call *c = arg;
     pthread_mutex_lock(&mu);
     for (int i = 0; i < MAXHOOKS; i++)
-        if (hooks[i].proc && hooks[i].id == id) hooks[i].proc(0 /* HC_ACTION */, msg, (intptr_t)s);
+        if (hooks[i].proc && hooks[i].id == c->id) hooks[i].proc(0 /* HC_ACTION */, c->msg, (intptr_t)c->s);
     pthread_mutex_unlock(&mu);
+    return NULL;
+}
+
+/* Mono attaches a native thread on its first call into a managed delegate and waits for it at
+   exit, so the procedures run on a short-lived thread each time and the reader never calls in. */
+static void call_hooks(int id, uintptr_t msg, void *s)
+{
+    struct call c = { id, msg, s };
+    pthread_t t;
+    if (pthread_create(&t, NULL, dispatch, &c) == 0) pthread_join(t, NULL);
 }
 
 static void on_event(XPointer unused, XRecordInterceptData *d)

@@ -37,7 +37,8 @@ namespace TelraVio.Tests
             {
                 psi.EnvironmentVariables["TELRAVIO_AUTOTEST"] = autoTest;
                 psi.EnvironmentVariables["XDG_DATA_HOME"] = tmp;
-                psi.EnvironmentVariables["TMPDIR"] = Path.Combine(tmp, "missing"); // the package can't be written out
+                psi.EnvironmentVariables["TMPDIR"] = tmp;
+                Directory.CreateDirectory(Path.Combine(tmp, "Alnerel.msi")); // the package can't be written out
             }
             using (var p = Process.Start(psi))
                 if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException(); }
@@ -62,6 +63,17 @@ namespace TelraVio.Tests
             Run("", log);
             Assert.Equal(new[] { "PAGE 1", "PAGE 2", "PAGE 3", "PAGE 4", "PAGE 6", "RESULT 1603" },
                 File.ReadAllLines(log).Select(l => string.Join(" ", l.Split(' ').Take(2))));
+        }
+
+        [Fact]
+        public void ASecondCopyExitsWhileTheWizardIsOpen()
+        {
+            using (var first = Process.Start(new ProcessStartInfo("mono", "\"" + Exe + "\"") { UseShellExecute = false }))
+            {
+                System.Threading.Thread.Sleep(3000);
+                try { Run(""); Assert.False(first.HasExited); }
+                finally { first.Kill(); }
+            }
         }
 
         [Fact]
