@@ -28,7 +28,6 @@ public sealed class MainForm : Form
     private const int WM_NCHITTEST = 0x0084;
     private const int HTTOP = 12;
     private const long MaxDownload = 200L * 1024 * 1024;
-    private static readonly bool DarkStart = ReadDarkFlag();
     private static readonly HttpClient Http = CreateHttp();
     // offline STT
     private const string SttBase = "https://huggingface.co/ggerganov/whisper.cpp/resolve/main/";
@@ -73,6 +72,7 @@ public sealed class MainForm : Form
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Alnerel");
     private static readonly string ThemeFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Alnerel", "theme.txt");
+    private static readonly bool DarkStart = ReadDarkFlag();
     private static readonly string MediaDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Alnerel", "media");
     private const string MediaHost = "media.alnerel";

@@ -120,7 +120,8 @@ static int start(void)
     XFree(r);
     XSync(ctl, False);
     data = d;
-    return ctx && pthread_create(&t, NULL, record_loop, NULL) == 0 && pthread_detach(t) == 0;
+    if (!ctx || pthread_create(&t, NULL, record_loop, NULL)) { data = NULL; return 0; }
+    return pthread_detach(t) == 0;
 }
 
 void *SetWindowsHookEx(int id, HOOKPROC proc, void *mod, uint32_t thread)

@@ -1,4 +1,4 @@
-using System.Reflection;
+using System.Diagnostics;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -33,6 +33,10 @@ public static class AppHost
         {
             lock (posted) { posted.Add((JsonObject)JsonNode.Parse(s)!); Monitor.PulseAll(posted); }
         };
+        // The window manager stand-in, so that minimize and maximize take effect.
+        var wm = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xwm"))
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        wm.StandardOutput.ReadLine();
         var main = typeof(MainForm).Assembly.EntryPoint!;
         var t = new Thread(() => main.Invoke(null, new object[] { new[] { file } })) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);

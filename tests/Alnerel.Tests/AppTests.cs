@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
@@ -16,6 +17,24 @@ public class AppTests
     }
 
     [Fact]
+    public void StartNavigatesToThePageBesideTheExe()
+    {
+        var dir = AppDomain.CurrentDomain.BaseDirectory;
+        Assert.True(File.Exists(Path.Combine(dir, "wwwroot", "index.html")));
+        var psi = new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "Alnerel.exe")}\"")
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.GetTempPath();
+        using var p = Process.Start(psi)!;
+        var err = p.StandardError.ReadToEndAsync();
+        p.StandardInput.WriteLine("{\"id\":1,\"cmd\":\"appVersion\",\"args\":{}}");
+        var reply = Task.Run(() => { for (string? l; (l = p.StandardOutput.ReadLine()) != null;) if (l.StartsWith("{\"id\":1")) return l; return null; });
+        Assert.True(reply.Wait(60000));
+        p.Kill();
+        Assert.Contains("1.0.0", reply.Result);
+        Assert.DoesNotContain("not found", err.Result);
+    }
+
+    [Fact]
     public void StartupFileIsHandedOutOnce()
     {
         var r = Ok("startupFile")!;
@@ -27,11 +46,14 @@ public class AppTests
     [Fact]
     public void MaximizeMinimizeAndWindowState()
     {
+        var was = (bool)Ok("isMaximized")!;
         ClearEvents();
-        var max = (bool)Ok("maximize")!;
-        Assert.True((bool?)WaitEvent(e => (string?)e["event"] == "windowState")["maximized"] == max);
-        Assert.Equal(max, (bool)Ok("isMaximized")!);
+        Ok("maximize");
+        WaitEvent(e => (string?)e["event"] == "windowState" && (bool?)e["maximized"] == !was);
+        Assert.Equal(!was, (bool)Ok("isMaximized")!);
+        ClearEvents();
         Ok("minimize");
+        WaitEvent(e => (string?)e["event"] == "windowState");
         Ui(() => Assert.Equal(FormWindowState.Minimized, AppHost.Form.WindowState));
         Ui(() => AppHost.Form.WindowState = FormWindowState.Normal);
     }
@@ -40,7 +62,7 @@ public class AppTests
     public void ChunkedFilesIntoTheMediaLibrary()
     {
         JsonNode Begin(string name) => Ok("fileBegin", new JsonObject { ["target"] = "media", ["name"] = name })!;
-        var a = Begin("a?b.txt.");
+        var a = Begin("a/b.txt.");
         Assert.Equal(Path.Combine(DataDir, "Alnerel", "media", "a-b.txt"), (string?)a["path"]);
         Assert.Equal(2, (int)Ok("fileAppend", new JsonObject { ["token"] = (string?)a["token"], ["data"] = "aGk=" })!);
         var end = Ok("fileEnd", new JsonObject { ["token"] = (string?)a["token"] })!;
@@ -62,7 +84,7 @@ public class AppTests
         try
         {
             d.DoCallBack(PaintNewForm);
-            Assert.Equal(ColorTranslator.FromHtml("#0E1524").ToArgb(), (int)d.GetData("px"));
+            Assert.Equal(ColorTranslator.FromHtml("#0A101C").ToArgb(), (int)d.GetData("px"));
         }
         finally { AppDomain.Unload(d); File.Delete(Path.Combine(DataDir, "Alnerel", "theme.txt")); }
     }
