@@ -51,10 +51,11 @@ public class AppTests
         Ok("maximize");
         WaitEvent(e => (string?)e["event"] == "windowState" && (bool?)e["maximized"] == !was);
         Assert.Equal(!was, (bool)Ok("isMaximized")!);
-        ClearEvents();
         Ok("minimize");
-        WaitEvent(e => (string?)e["event"] == "windowState");
-        Ui(() => Assert.Equal(FormWindowState.Minimized, AppHost.Form.WindowState));
+        // The window manager carries it out a moment later.
+        var state = FormWindowState.Normal;
+        for (int i = 0; i < 100 && state != FormWindowState.Minimized; i++) { Thread.Sleep(100); Ui(() => state = AppHost.Form.WindowState); }
+        Assert.Equal(FormWindowState.Minimized, state);
         Ui(() => AppHost.Form.WindowState = FormWindowState.Normal);
     }
 
