@@ -68,6 +68,14 @@ public static class AppHost
         return Wait(o => (int?)o["id"] == id, timeoutMs);
     }
 
+    // A call that must succeed: its result.
+    public static JsonNode? Ok(string cmd, JsonObject? args = null)
+    {
+        var r = Call(cmd, args);
+        Assert.Null(r["error"]);
+        return r["result"];
+    }
+
     public static JsonObject WaitEvent(Func<JsonObject, bool> match, int timeoutMs = 30000) =>
         Wait(o => o["event"] != null && match(o), timeoutMs);
 

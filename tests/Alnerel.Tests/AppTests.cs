@@ -9,13 +9,6 @@ namespace Alnerel.Tests;
 
 public class AppTests
 {
-    static JsonNode? Ok(string cmd, JsonObject? args = null)
-    {
-        var r = Call(cmd, args);
-        Assert.Null(r["error"]);
-        return r["result"];
-    }
-
     [Fact]
     public void StartNavigatesToThePageBesideTheExe()
     {

@@ -10,13 +10,6 @@ namespace Alnerel.Tests;
 
 public class RecTests
 {
-    static JsonNode? Ok(string cmd, JsonObject? args = null)
-    {
-        var r = Call(cmd, args);
-        Assert.Null(r["error"]);
-        return r["result"];
-    }
-
     static JsonNode? Rec(string cmd, string key, string value) => Ok(cmd, new JsonObject { [key] = value });
 
     // on the UI thread
