@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Drawing;
-using System.Reflection;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Xunit;
@@ -16,9 +15,6 @@ public class RecTests
     static Form? Bar() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == "RecBar");
 
     static Control Part(string name) => Bar()!.Controls.Find(name, true)[0];
-
-    static void Hotkey(int id) => Ui(() => typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!
-        .Invoke(AppHost.Form, new object[] { Message.Create(AppHost.Form.Handle, 0x0312, (IntPtr)id, IntPtr.Zero) }));
 
     // Input through the X server; the hooks hand it over on their own thread a moment later.
     static void Xdo(string args)
@@ -82,12 +78,14 @@ public class RecTests
         ClearEvents();
         Rec("recBar", "state", "recording");
         Rec("recInput", "op", "start");
-        Hotkey(0x4C01); // F9
+        Xdo("key F9");
         Assert.Equal("pause", (string?)WaitEvent(e => (string?)e["event"] == "rec")["action"]);
-        Hotkey(0x4C03); // F8
+        Xdo("key F8");
         Ui(() => Assert.True(Part("keys").Visible));
         Xdo("key q");
-        Assert.Empty(Rec("recInput", "op", "stop")!["events"]!.AsArray());
+        // the hook logs the hotkeys' own presses; q comes after key logging went off
+        var ev = Rec("recInput", "op", "stop")!["events"]!.AsArray();
+        Assert.Equal(new[] { "F9", "F8" }, ev.Select(e => (string?)e!["key"]));
         Ui(() => Assert.False(Part("keys").Visible));
         Rec("recBar", "state", "hide");
     }
@@ -95,8 +93,9 @@ public class RecTests
     [Fact]
     public void WatchdogClosesABarLeftOnSaving()
     {
+        Assert.True((bool)Ok("recHotkeys", new JsonObject { ["on"] = true })!);
         Rec("recBar", "state", "recording");
-        Hotkey(0x4C02); // F10: the bar shows "saving" and the watchdog is armed
+        Xdo("key F10"); // the bar shows "saving" and the watchdog is armed
         var end = DateTime.UtcNow.AddSeconds(30);
         bool open = true;
         while (open && DateTime.UtcNow < end) { Thread.Sleep(500); Ui(() => open = Bar() != null); }
