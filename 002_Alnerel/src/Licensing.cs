@@ -446,7 +446,9 @@ A1dAGwYZjnMhF2hDGeoGTDZFQfYzXhuiRjxxbc2qLwQp6IO/u7fAY50DPw==
             if (!Uri.TryCreate(S(token, "url") ?? "", UriKind.Absolute, out var dl) || dl.Scheme != Uri.UriSchemeHttps && !(dl.Scheme == Uri.UriSchemeHttp && dl.IsLoopback))
                 throw new LicenseException("bad_manifest", "Update URL must be https");
 
-            // This is set only after verification. Download and Install work solely from it.
+            // This is set only after verification. Download and Install work solely from it; a
+            // download made for another manifest no longer counts.
+            if (S(_latest, "sha256") != S(token, "sha256")) _file = null;
             _latest = token;
             var latest = S(token, "version");
             return new
