@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
@@ -28,8 +29,8 @@ namespace TelraVio
                 // Climbs to the nearest existing ancestor, so "C:\Apps\New\Sub" opens at "C:\Apps"
                 // if only that exists; GetDirectoryName gives null past the root, which ends the
                 // loop.
-                while (!string.IsNullOrEmpty(path) && !System.IO.Directory.Exists(path))
-                    path = System.IO.Path.GetDirectoryName(path);
+                while (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
+                    path = Path.GetDirectoryName(path);
                 IShellItem si;
                 // If no ancestor exists or parsing fails, the dialog opens at its own default
                 // folder.
@@ -42,7 +43,7 @@ namespace TelraVio
                 IShellItem result;
                 d.GetResult(out result);
                 string p;
-                result.GetDisplayName(unchecked((uint)0x80058000), out p); // SIGDN_FILESYSPATH
+                result.GetDisplayName(0x80058000, out p); // SIGDN_FILESYSPATH
                 return p;
             }
             catch
