@@ -139,7 +139,7 @@ public sealed class MainForm : Form
         Directory.CreateDirectory(MediaDir);
         core.SetVirtualHostNameToFolderMapping(MediaHost, MediaDir, CoreWebView2HostResourceAccessKind.Allow);
         core.WebMessageReceived += OnWebMessage;
-        Alnerel.Licensing.Updates.Post = PostEvent;
+        Licensing.Updates.Post = PostEvent;
         // Pages never open a second window.
         core.NewWindowRequested += (_, e) => e.Handled = true;
         core.ContainsFullScreenElementChanged += (_, _) => SetFullScreen(core.ContainsFullScreenElement);
@@ -540,7 +540,7 @@ public sealed class MainForm : Form
                 await dst.WriteAsync(buf.AsMemory(0, n));
             }
         }
-        System.IO.File.Move(tmp, path, overwrite: true);
+        File.Move(tmp, path, overwrite: true);
         return new { path, url = $"https://{MediaHost}/{Uri.EscapeDataString(name)}", cached = false };
     }
 
@@ -715,7 +715,7 @@ public sealed class MainForm : Form
             var prompt = args["prompt"]?.GetValue<string>();
             if (!string.IsNullOrWhiteSpace(prompt)) { psi.ArgumentList.Add("--prompt"); psi.ArgumentList.Add(prompt); }
             using var proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
-            var log = new System.Text.StringBuilder();
+            var log = new StringBuilder();
             // Both output streams call this from thread-pool threads, hence the lock. Progress
             // lines become events; other lines are kept, up to about 8000 chars, for the error
             // message.

@@ -1,5 +1,4 @@
 using Windows.Media.Ocr;
-using System.Text.Json;
 
 namespace Alnerel;
 
