@@ -321,7 +321,7 @@ A1dAGwYZjnMhF2hDGeoGTDZFQfYzXhuiRjxxbc2qLwQp6IO/u7fAY50DPw==
                 // The serial is normalised to trimmed upper case before it is sent.
                 var serial = (args["serial"]?.GetValue<string>() ?? "").Trim().ToUpperInvariant();
                 StoreToken(await Post("/license/activate", Base(args, new { serial })), "license");
-                return (object)Status();
+                return Status();
             }
 
             case "licRefresh":
@@ -350,7 +350,7 @@ A1dAGwYZjnMhF2hDGeoGTDZFQfYzXhuiRjxxbc2qLwQp6IO/u7fAY50DPw==
                     // record is updated.
                     throw;
                 }
-                return (object)Status();
+                return Status();
             }
 
             case "licDeactivate":
@@ -364,7 +364,7 @@ A1dAGwYZjnMhF2hDGeoGTDZFQfYzXhuiRjxxbc2qLwQp6IO/u7fAY50DPw==
                 store = Load();
                 store.License = null;
                 Save(store);
-                return (object)Status();
+                return Status();
             }
 
             case "licConfig":
@@ -534,7 +534,7 @@ A1dAGwYZjnMhF2hDGeoGTDZFQfYzXhuiRjxxbc2qLwQp6IO/u7fAY50DPw==
             return true;
         }
 
-        private static string SafeVer(string? v) => new(((v ?? "new").Where(c => char.IsDigit(c) || c == '.')).ToArray());
+        private static string SafeVer(string? v) => new((v ?? "new").Where(c => char.IsDigit(c) || c == '.').ToArray());
 
         private static string Sha256(string file)
         {
